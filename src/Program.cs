@@ -2089,7 +2089,7 @@ namespace VKA
 
                 // Strahlendosis anzeigen
                 double aliya = durchschnitt_bq_bzw_impm * lesbareskalenwertno1 / 2000;
-                lDosis.Content = "☢ " + aliya.ToString("0.00", CultureInfo.CreateSpecificCulture("de-DE")) + " μSv/h\r\n";
+                lDosis.Content = "☢ " + aliya.ToString("0.00", CultureInfo.CreateSpecificCulture("de-DE")) + " μSv/h\r\n" + geschaetzte_aktivitaet(durchschnitt_bq_bzw_impm / 60);
             }
             catch { }
         }
