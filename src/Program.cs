@@ -1434,7 +1434,7 @@ namespace VKA
                                 // Picks the time-course bin from the time of the previous peak as
                                 // a fraction of the planned duration. Example: 60 s into a 120 s
                                 // run with 50 intervals gives (60 / 120) × 50 = 25.
-                                int zeitverlauf_intervall = Convert.ToInt32(((aktuelleZeitAufDerUhr - startzeit).TotalSeconds / messdauer_in_sekunden) * zeitverlauf_aufloesung);
+                                int zeitverlauf_intervall = (int)(((aktuelleZeitAufDerUhr - startzeit).TotalSeconds / messdauer_in_sekunden) * zeitverlauf_aufloesung);
                                 zeitverlauf[zeitverlauf_intervall]++;
 
                                 // Rohbits zum Ansatz zufällige Rohdatenerzeugung
