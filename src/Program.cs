@@ -73,77 +73,82 @@ namespace VKA
 
                 foreach (String datei in ordnerinhalt)
                 {
-                    if (datei.Contains("VKA-Messung"))
+                    try
                     {
-                        // Reference file names follow the measurement pattern
-                        // VKA-Messung_<object>_<start>-<end>.txt. Field 1 becomes the reference
-                        // key, and tmp3[1] is the end stamp in yyyyMMddHHmm form, parsed as year
-                        // 4, month 2, day 2, hour 2, minute 2.
-                        String[] tmp1 = datei.Split("\\".ToCharArray());
-                        String[] tmp2 = tmp1[tmp1.Length - 1].Split("_".ToCharArray());
-
-                        String referenzobjekt = tmp2[1];
-                        String[] tmp3 = tmp2[2].Split("-".ToCharArray());
-                        DateTime referenzstart = new DateTime(
-                            Convert.ToInt32(tmp3[1].Substring(0, 4)),
-                            Convert.ToInt32(tmp3[1].Substring(4, 2)),
-                            Convert.ToInt32(tmp3[1].Substring(6, 2)),
-                            Convert.ToInt32(tmp3[1].Substring(8, 2)),
-                            Convert.ToInt32(tmp3[1].Substring(10, 2)), 0, 0);
-
-                        StreamReader inhalt = new StreamReader(datei);
-                        try
+                        if (datei.Contains("VKA-Messung"))
                         {
-                            String zeile = inhalt.ReadLine();
-                            // Same first-line layout as written by messung. Splitting on the
-                            // characters ' ', '-' and '>' puts the reading count at token 5.
-                            String[] tmp4 = zeile.Split(" --> ".ToCharArray());
-                            TimeSpan messzeitspanne = new System.TimeSpan();
-                            TimeSpan.TryParse(tmp4[0], out messzeitspanne);
-                            int messdauer = Convert.ToInt32(messzeitspanne.TotalSeconds);
-                            long summe_messungen = Convert.ToInt64(tmp4[5]);
+                            // Reference file names follow the measurement pattern
+                            // VKA-Messung_<object>_<start>-<end>.txt. The fields between the first
+                            // and the last become the reference key (an object name may hold '_'),
+                            // and tmp3[1] is the end stamp in yyyyMMddHHmm form, parsed as year
+                            // 4, month 2, day 2, hour 2, minute 2.
+                            String[] tmp1 = datei.Split("\\".ToCharArray());
+                            String[] tmp2 = tmp1[tmp1.Length - 1].Split("_".ToCharArray());
 
-                            DateTime referenzende = referenzstart - messzeitspanne;
+                            String referenzobjekt = String.Join("_", tmp2, 1, tmp2.Length - 2);
+                            String[] tmp3 = tmp2[tmp2.Length - 1].Split("-".ToCharArray());
+                            DateTime referenzstart = new DateTime(
+                                Convert.ToInt32(tmp3[1].Substring(0, 4)),
+                                Convert.ToInt32(tmp3[1].Substring(4, 2)),
+                                Convert.ToInt32(tmp3[1].Substring(6, 2)),
+                                Convert.ToInt32(tmp3[1].Substring(8, 2)),
+                                Convert.ToInt32(tmp3[1].Substring(10, 2)), 0, 0);
 
-                            long[] referenz_kanalmessungen = new long[anzahl_kanaele];
-                            int[] referenz_kanalpeaks = new int[anzahl_kanaele];
-                            int referenz_peakenergie = 0, referenz_summe_peak_ereignisse = 0;
-
-                            while (zeile != null)
+                            StreamReader inhalt = new StreamReader(datei);
+                            try
                             {
-                                zeile = inhalt.ReadLine();
-                                if (zeile != null && zeile.StartsWith("Kanal "))
+                                String zeile = inhalt.ReadLine();
+                                // Same first-line layout as written by messung. Splitting on the
+                                // characters ' ', '-' and '>' puts the reading count at token 5.
+                                String[] tmp4 = zeile.Split(" --> ".ToCharArray());
+                                TimeSpan messzeitspanne = new System.TimeSpan();
+                                TimeSpan.TryParse(tmp4[0], out messzeitspanne);
+                                int messdauer = Convert.ToInt32(messzeitspanne.TotalSeconds);
+                                long summe_messungen = Convert.ToInt64(tmp4[5]);
+
+                                DateTime referenzende = referenzstart - messzeitspanne;
+
+                                long[] referenz_kanalmessungen = new long[anzahl_kanaele];
+                                int[] referenz_kanalpeaks = new int[anzahl_kanaele];
+                                int referenz_peakenergie = 0, referenz_summe_peak_ereignisse = 0;
+
+                                while (zeile != null)
                                 {
-                                    String[] tmp5 = zeile.Split(" ".ToCharArray());
-                                    int energie = Convert.ToInt32(tmp5[1].Replace(":", ""));
-                                    long messungen = Convert.ToInt64(tmp5[2]);
-                                    int peaks = Convert.ToInt32(tmp5[5]);
-                                    referenz_kanalmessungen[energie] = messungen;
-                                    referenz_kanalpeaks[energie] = peaks;
-                                    referenz_peakenergie += energie * peaks;
-                                    referenz_summe_peak_ereignisse += peaks;
+                                    zeile = inhalt.ReadLine();
+                                    if (zeile != null && zeile.StartsWith("Kanal "))
+                                    {
+                                        String[] tmp5 = zeile.Split(" ".ToCharArray());
+                                        int energie = Convert.ToInt32(tmp5[1].Replace(":", ""));
+                                        long messungen = Convert.ToInt64(tmp5[2]);
+                                        int peaks = Convert.ToInt32(tmp5[5]);
+                                        referenz_kanalmessungen[energie] = messungen;
+                                        referenz_kanalpeaks[energie] = peaks;
+                                        referenz_peakenergie += energie * peaks;
+                                        referenz_summe_peak_ereignisse += peaks;
+                                    }
                                 }
-                            }
 
-                            // Referenzspektrum hinzufügen
-                            List<double> spektrum = new List<double>(258);
-                            for (int energie = 0; energie < 256; energie++)
-                            {
-                                // Each entry is the share of all events in that channel, so the
-                                // first 256 entries sum to 1. A file with no events makes every
-                                // entry a division by zero, which gives NaN in double arithmetic.
-                                double element = (double)referenz_kanalpeaks[energie] / referenz_summe_peak_ereignisse;
-                                spektrum.Add(element);
+                                // Referenzspektrum hinzufügen
+                                List<double> spektrum = new List<double>(258);
+                                for (int energie = 0; energie < 256; energie++)
+                                {
+                                    // Each entry is the share of all events in that channel, so the
+                                    // first 256 entries sum to 1. A file with no events makes every
+                                    // entry a division by zero, which gives NaN in double arithmetic.
+                                    double element = (double)referenz_kanalpeaks[energie] / referenz_summe_peak_ereignisse;
+                                    spektrum.Add(element);
+                                }
+                                spektrum.Add((double)referenz_summe_peak_ereignisse / messdauer);
+                                spektrum.Add((double)referenz_peakenergie / referenz_summe_peak_ereignisse);
+                                // Hashtable.Add throws on a duplicate key. Of two reference files for
+                                // the same object only the first is kept; the catch below skips the
+                                // other, as it does a malformed file, and the scan goes on.
+                                referenzspektrum.Add(referenzobjekt, spektrum);
                             }
-                            spektrum.Add((double)referenz_summe_peak_ereignisse / messdauer);
-                            spektrum.Add((double)referenz_peakenergie / referenz_summe_peak_ereignisse);
-                            // Hashtable.Add throws on a duplicate key. Two reference files for the
-                            // same object abort the scan in the outer catch, and later files are
-                            // then skipped.
-                            referenzspektrum.Add(referenzobjekt, spektrum);
+                            finally { if (inhalt != null) inhalt.Dispose(); }
                         }
-                        finally { if (inhalt != null) inhalt.Dispose(); }
                     }
+                    catch { }
                 }
             }
             catch { }
@@ -1206,6 +1211,8 @@ namespace VKA
         /// </summary>
         private static void messung_beginnen(Object sender, RoutedEventArgs e)
         {
+            // eine abgebrochene Messung schreibt womöglich noch ihre Dateien: erst abwarten
+            if (laufende_messung != null) laufende_messung.AsyncWaitHandle.WaitOne();
             btn_start.Visibility = Visibility.Hidden;
             btn_abbrechen.Visibility = Visibility.Visible;
             tb_Diskriminatorschwelle.IsReadOnly = true;
@@ -1355,7 +1362,7 @@ namespace VKA
             // BeginInvoke on a delegate runs messung on a thread-pool thread so the window stays
             // responsive. From here on, the static fields are shared between that thread and the
             // UI thread, and every UI change from messung goes through Fenster.Dispatcher.
-            fod.BeginInvoke(null, null);        
+            laufende_messung = fod.BeginInvoke(null, null);        
         }
 
 
@@ -1557,10 +1564,6 @@ namespace VKA
 
             // Anzeiger aktualisieren
             Fenster.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new FunktionsDelegatMitObjekten(messwerte_darstellen), temp);
-            // Queued after the final redraw on the same dispatcher at the same priority, so the
-            // last picture is drawn before the controls are re-enabled.
-            object[] test = { null, "" };
-            Fenster.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new FunktionsDelegatMitObjekten(messung_beendet), test);
 
             // --> Datei erstellen und Ergebnisse abspeichern
             String dateiname = "VKA-Messung_" + messobjekt + "_" + startzeit.Year.ToString() + string.Format("{0:0#}", startzeit.Month) + string.Format("{0:0#}", startzeit.Day) + string.Format("{0:0#}", startzeit.Hour) + string.Format("{0:0#}", startzeit.Minute) + "-" + endzeit.Year.ToString() + string.Format("{0:0#}", endzeit.Month) + string.Format("{0:0#}", endzeit.Day) + string.Format("{0:0#}", endzeit.Hour) + string.Format("{0:0#}", endzeit.Minute) + ".txt";
@@ -1617,7 +1620,7 @@ namespace VKA
                 }
                 finally { if (dateiinhalt != null) dateiinhalt.Dispose(); }
             }
-            catch { }
+            catch (Exception ex) { Console.WriteLine("Schreibfehler " + dateiname + ": " + ex.Message); }
 
             // zweite Datei erstellen für Darstellung mit Excel
             dateiname = "VKA-Messung_" + messobjekt + "_" + startzeit.Year.ToString() + string.Format("{0:0#}", startzeit.Month) + string.Format("{0:0#}", startzeit.Day) + string.Format("{0:0#}", startzeit.Hour) + string.Format("{0:0#}", startzeit.Minute) + "-" + endzeit.Year.ToString() + string.Format("{0:0#}", endzeit.Month) + string.Format("{0:0#}", endzeit.Day) + string.Format("{0:0#}", endzeit.Hour) + string.Format("{0:0#}", endzeit.Minute) + ".csv";
@@ -1634,7 +1637,13 @@ namespace VKA
                 }
                 finally { if (dateiinhalt != null) dateiinhalt.Dispose(); }
             }
-            catch { }
+            catch (Exception ex) { Console.WriteLine("Schreibfehler " + dateiname + ": " + ex.Message); }
+
+            // Queued after the final redraw on the same dispatcher at the same priority, so the
+            // last picture is drawn before the controls are re-enabled, and only once both files
+            // are written, since autonomous mode closes the window and ends the process there.
+            object[] test = { null, "" };
+            Fenster.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new FunktionsDelegatMitObjekten(messung_beendet), test);
         }
 
 
@@ -2127,20 +2136,27 @@ namespace VKA
             // Messdatei --> Messobjekt, beginn der Messung, Ende der Messung 
             String[] messdateipfad = messdatei.Split("\\".ToCharArray());
             // The object name and end time come from the file name, not the content. Files renamed
-            // away from the VKA-Messung_<object>_<start>-<end> pattern fail here.
-            String[] messdateiname = messdateipfad[messdateipfad.Length - 1].Split("_".ToCharArray());
-            messobjekt = messdateiname[1];
+            // away from the VKA-Messung_<object>_<start>-<end> pattern fail here and are not
+            // loaded. The object name is everything between the first and the last '_'.
+            try
+            {
+                String[] messdateiname = messdateipfad[messdateipfad.Length - 1].Split("_".ToCharArray());
+                String[] messdatumzeit = messdateiname[messdateiname.Length - 1].Split("-".ToCharArray());
+                endzeit = new DateTime(
+                    Convert.ToInt32(messdatumzeit[1].Substring(0, 4)),
+                    Convert.ToInt32(messdatumzeit[1].Substring(4, 2)),
+                    Convert.ToInt32(messdatumzeit[1].Substring(6, 2)),
+                    Convert.ToInt32(messdatumzeit[1].Substring(8, 2)),
+                    Convert.ToInt32(messdatumzeit[1].Substring(10, 2)), 0, 0);
+                messobjekt = String.Join("_", messdateiname, 1, messdateiname.Length - 2);
 
-            // --> Texteingabefeld für Messobjektebene aktualisieren
-            tb_messobjekt.Text = messobjekt;
-
-            String[] messdatumzeit = messdateiname[2].Split("-".ToCharArray());
-            endzeit = new DateTime(
-                Convert.ToInt32(messdatumzeit[1].Substring(0, 4)),
-                Convert.ToInt32(messdatumzeit[1].Substring(4, 2)),
-                Convert.ToInt32(messdatumzeit[1].Substring(6, 2)),
-                Convert.ToInt32(messdatumzeit[1].Substring(8, 2)),
-                Convert.ToInt32(messdatumzeit[1].Substring(10, 2)), 0, 0);
+                // --> Texteingabefeld für Messobjektebene aktualisieren
+                tb_messobjekt.Text = messobjekt;
+            }
+            catch
+            {
+                return;
+            }
 
             // Messdatei einlesen
             fortsetzen = false;
@@ -2204,6 +2220,7 @@ namespace VKA
                     }
                 }
             }
+            catch { }
             finally { if (dateiinhalt != null) dateiinhalt.Dispose(); }
 
             // Anzeiger aktualisieren
@@ -2376,6 +2393,7 @@ namespace VKA
                     zeitverlauf[i] = Convert.ToInt32(zeitverlauf[i] * (double)teilungsfaktor);
                 }
             }
+            catch { }
             finally { if (dateiinhalt != null) dateiinhalt.Dispose(); }
 
             // Anzeiger aktualisieren
@@ -2456,6 +2474,7 @@ namespace VKA
                     }
                 }
             }
+            catch { }
             finally { if (dateiinhalt != null) dateiinhalt.Dispose(); }
 
             // Anzeiger aktualisieren
@@ -2851,6 +2870,7 @@ namespace VKA
         private static DateTime startzeit;
         private static DateTime endzeit;
         private static bool fortsetzen;
+        private static IAsyncResult laufende_messung;
         private static ushort letzter_wert;
         private static bool aufsteigende_flanke;
         private static bool absteigende_flanke;
