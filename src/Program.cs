@@ -80,19 +80,19 @@ namespace VKA
                             // Reference file names follow the measurement pattern
                             // VKA-Messung_<object>_<start>-<end>.txt. The fields between the first
                             // and the last become the reference key (an object name may hold '_'),
-                            // and tmp3[1] is the end stamp in yyyyMMddHHmm form, parsed as year
+                            // and messdatumzeit[1] is the end stamp in yyyyMMddHHmm form, parsed as year
                             // 4, month 2, day 2, hour 2, minute 2.
-                            String[] tmp1 = datei.Split("\\".ToCharArray());
-                            String[] tmp2 = tmp1[tmp1.Length - 1].Split("_".ToCharArray());
+                            String[] messdateipfad = datei.Split("\\".ToCharArray());
+                            String[] messdateiname = messdateipfad[messdateipfad.Length - 1].Split("_".ToCharArray());
 
-                            String referenzobjekt = String.Join("_", tmp2, 1, tmp2.Length - 2);
-                            String[] tmp3 = tmp2[tmp2.Length - 1].Split("-".ToCharArray());
-                            DateTime referenzstart = new DateTime(
-                                Convert.ToInt32(tmp3[1].Substring(0, 4)),
-                                Convert.ToInt32(tmp3[1].Substring(4, 2)),
-                                Convert.ToInt32(tmp3[1].Substring(6, 2)),
-                                Convert.ToInt32(tmp3[1].Substring(8, 2)),
-                                Convert.ToInt32(tmp3[1].Substring(10, 2)), 0, 0);
+                            String referenzobjekt = String.Join("_", messdateiname, 1, messdateiname.Length - 2);
+                            String[] messdatumzeit = messdateiname[messdateiname.Length - 1].Split("-".ToCharArray());
+                            DateTime referenzende = new DateTime(
+                                Convert.ToInt32(messdatumzeit[1].Substring(0, 4)),
+                                Convert.ToInt32(messdatumzeit[1].Substring(4, 2)),
+                                Convert.ToInt32(messdatumzeit[1].Substring(6, 2)),
+                                Convert.ToInt32(messdatumzeit[1].Substring(8, 2)),
+                                Convert.ToInt32(messdatumzeit[1].Substring(10, 2)), 0, 0);
 
                             StreamReader inhalt = new StreamReader(datei);
                             try
@@ -100,13 +100,13 @@ namespace VKA
                                 String zeile = inhalt.ReadLine();
                                 // Same first-line layout as written by messung. Splitting on the
                                 // characters ' ', '-' and '>' puts the reading count at token 5.
-                                String[] tmp4 = zeile.Split(" --> ".ToCharArray());
+                                String[] laufzahl = zeile.Split(" --> ".ToCharArray());
                                 TimeSpan messzeitspanne = new System.TimeSpan();
-                                TimeSpan.TryParse(tmp4[0], out messzeitspanne);
+                                TimeSpan.TryParse(laufzahl[0], out messzeitspanne);
                                 int messdauer = Convert.ToInt32(messzeitspanne.TotalSeconds);
-                                long summe_messungen = Convert.ToInt64(tmp4[5]);
+                                long summe_messungen = Convert.ToInt64(laufzahl[5]);
 
-                                DateTime referenzende = referenzstart - messzeitspanne;
+                                DateTime referenzstart = referenzende - messzeitspanne;
 
                                 long[] referenz_kanalmessungen = new long[anzahl_kanaele];
                                 int[] referenz_kanalpeaks = new int[anzahl_kanaele];
@@ -117,10 +117,10 @@ namespace VKA
                                     zeile = inhalt.ReadLine();
                                     if (zeile != null && zeile.StartsWith("Kanal "))
                                     {
-                                        String[] tmp5 = zeile.Split(" ".ToCharArray());
-                                        int energie = Convert.ToInt32(tmp5[1].Replace(":", ""));
-                                        long messungen = Convert.ToInt64(tmp5[2]);
-                                        int peaks = Convert.ToInt32(tmp5[5]);
+                                        String[] kanalmessung = zeile.Split(" ".ToCharArray());
+                                        int energie = Convert.ToInt32(kanalmessung[1].Replace(":", ""));
+                                        long messungen = Convert.ToInt64(kanalmessung[2]);
+                                        int peaks = Convert.ToInt32(kanalmessung[5]);
                                         referenz_kanalmessungen[energie] = messungen;
                                         referenz_kanalpeaks[energie] = peaks;
                                         referenz_peakenergie += energie * peaks;
@@ -535,27 +535,27 @@ namespace VKA
 
 
             // Panel rechts: Skala mittlere Energie
-            StackPanel spcohinsky = new StackPanel();
-            spcohinsky.Background = lgb2;
-            grundlayout.Children.Add(spcohinsky);
-            Grid.SetRow(spcohinsky, 1);
-            Grid.SetColumn(spcohinsky, 4);
-            Grid.SetRowSpan(spcohinsky, 5);
+            StackPanel spenergieskala = new StackPanel();
+            spenergieskala.Background = lgb2;
+            grundlayout.Children.Add(spenergieskala);
+            Grid.SetRow(spenergieskala, 1);
+            Grid.SetColumn(spenergieskala, 4);
+            Grid.SetRowSpan(spenergieskala, 5);
             iHistogramm = new Image();
             dvHistogramm = new DrawingVisual();
-            DrawingContext dcyseit = dvHistogramm.RenderOpen();
+            DrawingContext dchistogramm = dvHistogramm.RenderOpen();
             // Placeholder drawing until the first real redraw. messwerte_darstellen reopens the
             // same DrawingVisual and replaces this content.
-            dcyseit.DrawRectangle(new SolidColorBrush(Colors.DarkSlateGray) { Opacity = 0.8 }, new Pen(Brushes.Black, 2), new Rect(0, 0, 1024, 300));
+            dchistogramm.DrawRectangle(new SolidColorBrush(Colors.DarkSlateGray) { Opacity = 0.8 }, new Pen(Brushes.Black, 2), new Rect(0, 0, 1024, 300));
             for (int n = 0; n < 256; n++)
             {
-                dcyseit.DrawRectangle(Brushes.Orange, new Pen(Brushes.Black, 1), new Rect(n * 4, 300 - n, 2, n));
+                dchistogramm.DrawRectangle(Brushes.Orange, new Pen(Brushes.Black, 1), new Rect(n * 4, 300 - n, 2, n));
             }
-            dcyseit.Close();
-            RenderTargetBitmap boysseit = new RenderTargetBitmap(1024, 300, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
-            boysseit.Render(dvHistogramm);
-            iHistogramm.Source = boysseit;
-            ibHistogramm = new ImageBrush(boysseit);
+            dchistogramm.Close();
+            RenderTargetBitmap boshistogramm = new RenderTargetBitmap(1024, 300, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
+            boshistogramm.Render(dvHistogramm);
+            iHistogramm.Source = boshistogramm;
+            ibHistogramm = new ImageBrush(boshistogramm);
             spHistogramm = new StackPanel();
             spHistogramm.Background = ibHistogramm;
             spHistogramm.MouseRightButtonUp += new MouseButtonEventHandler(histogramm_rendern);
@@ -702,7 +702,7 @@ namespace VKA
             txt3.Content = "ᴓ Energie";            
             txt3.Foreground = Brushes.Silver;
             txt3.FontSize = 9;
-            spcohinsky.Children.Add(txt3);
+            spenergieskala.Children.Add(txt3);
 
 
             // Panel rechts: Skalenwerte mittlere Energie
@@ -763,24 +763,24 @@ namespace VKA
             grundlayout.Children.Add(spstrahlungsrate);
             Grid.SetRow(spstrahlungsrate, 6);
             Grid.SetColumn(spstrahlungsrate, 0);
-            StackPanel spphotovoltaik = new StackPanel();
-            spphotovoltaik.Background = lgb2;
-            grundlayout.Children.Add(spphotovoltaik);
-            Grid.SetRow(spphotovoltaik, 6);
-            Grid.SetColumn(spphotovoltaik, 4);
+            StackPanel spwarnsymbol = new StackPanel();
+            spwarnsymbol.Background = lgb2;
+            grundlayout.Children.Add(spwarnsymbol);
+            Grid.SetRow(spwarnsymbol, 6);
+            Grid.SetColumn(spwarnsymbol, 4);
             StackPanel spbedienung = new StackPanel();
             grundlayout.Children.Add(spbedienung);
             Grid.SetRow(spbedienung, 6);
             Grid.SetColumn(spbedienung, 1);
 
             // Diskriminatorschwelle
-            DockPanel dpthresold = new DockPanel();
-            spbedienung.Children.Add(dpthresold);
+            DockPanel dpschwelle = new DockPanel();
+            spbedienung.Children.Add(dpschwelle);
             Label txt5 = new Label();
             txt5.Content = "Diskriminatorschwelle";            
             txt5.Foreground = Brushes.Silver;
             txt5.FontSize = 9;
-            dpthresold.Children.Add(txt5);
+            dpschwelle.Children.Add(txt5);
             tb_Diskriminatorschwelle = new TextBox();
             tb_Diskriminatorschwelle.Text = thr_hoch.ToString();
             tb_Diskriminatorschwelle.Background = new SolidColorBrush(eingabefeld_hintergrund_farbe);
@@ -793,7 +793,7 @@ namespace VKA
             tb_Diskriminatorschwelle.HorizontalAlignment = HorizontalAlignment.Left;
             tb_Diskriminatorschwelle.IsReadOnly = false;
             tb_Diskriminatorschwelle.Margin = new Thickness(0, 2, 0, 10);
-            dpthresold.Children.Add(tb_Diskriminatorschwelle);
+            dpschwelle.Children.Add(tb_Diskriminatorschwelle);
 
             // Zeitverlaufsdiagramm Auflösung dh. Anzahl vom Zeitsintervallen
             DockPanel dpintervall = new DockPanel();
@@ -864,10 +864,10 @@ namespace VKA
             Grid.SetColumn(btn_abbrechen, 2);
 
             // Panel Bedienung - Strahlenschutz
-            DockPanel dpbua = new DockPanel();
-            grundlayout.Children.Add(dpbua);
-            Grid.SetRow(dpbua, 6);
-            Grid.SetColumn(dpbua, 3);
+            DockPanel dpdosis = new DockPanel();
+            grundlayout.Children.Add(dpdosis);
+            Grid.SetRow(dpdosis, 6);
+            Grid.SetColumn(dpdosis, 3);
             lDosis = new Label();
             lDosis.Content = "☢ -,-- μSv/h";            
             lDosis.Foreground = Brushes.Silver;
@@ -875,48 +875,48 @@ namespace VKA
             lDosis.FontSize = 16;
             lDosis.HorizontalAlignment = HorizontalAlignment.Center;
             lDosis.Margin = new Thickness(0, 20, 0, 0);
-            dpbua.Children.Add(lDosis);
+            dpdosis.Children.Add(lDosis);
             DockPanel.SetDock(lDosis, Dock.Top);
-            dpbua.LastChildFill = false;
+            dpdosis.LastChildFill = false;
 
             // Copyright
-            DockPanel dpfabu = new DockPanel();
-            grundlayout.Children.Add(dpfabu);
-            Grid.SetRow(dpfabu, 6);
-            Grid.SetColumn(dpfabu, 3);
+            DockPanel dpcopyright = new DockPanel();
+            grundlayout.Children.Add(dpcopyright);
+            Grid.SetRow(dpcopyright, 6);
+            Grid.SetColumn(dpcopyright, 3);
             Label lCopy = new Label();
             lCopy.Content = copyright;            
             lCopy.Foreground = Brushes.Silver;
             lCopy.FontSize = 7.5;
             lCopy.HorizontalAlignment = HorizontalAlignment.Right;
-            dpfabu.Children.Add(lCopy);
+            dpcopyright.Children.Add(lCopy);
             DockPanel.SetDock(lCopy, Dock.Bottom);
-            dpfabu.LastChildFill = false;
+            dpcopyright.LastChildFill = false;
 
             // Strahlungssymbol
             Path strahlungssymbol = new Path();
             strahlungssymbol.Stroke = System.Windows.Media.Brushes.Black;
             strahlungssymbol.StrokeThickness = 3;
             strahlungssymbol.Fill = System.Windows.Media.Brushes.Yellow;
-            StreamGeometry sgck = new StreamGeometry();
-            sgck.FillRule = FillRule.EvenOdd;
-            using (StreamGeometryContext sgck_context = sgck.Open())
+            StreamGeometry sgstrahlungssymbol = new StreamGeometry();
+            sgstrahlungssymbol.FillRule = FillRule.EvenOdd;
+            using (StreamGeometryContext sgstrahlungssymbol_context = sgstrahlungssymbol.Open())
             {
-                sgck_context.BeginFigure(new System.Windows.Point(17, 7), true, true);
-                sgck_context.LineTo(new System.Windows.Point(40, 40), true, false);
-                sgck_context.LineTo(new System.Windows.Point(0, 36), true, false);
-                sgck_context.BeginFigure(new System.Windows.Point(63, 7), true, true);
-                sgck_context.LineTo(new System.Windows.Point(40, 40), true, false);
-                sgck_context.LineTo(new System.Windows.Point(80, 36), true, false);
-                sgck_context.BeginFigure(new System.Windows.Point(57, 76), true, true);
-                sgck_context.LineTo(new System.Windows.Point(40, 40), true, false);
-                sgck_context.LineTo(new System.Windows.Point(23, 76), true, false);
-                sgck_context.BeginFigure(new System.Windows.Point(30, 40), true, true);
-                sgck_context.ArcTo(new System.Windows.Point(50, 40), new System.Windows.Size(10, 10), 360, true, System.Windows.Media.SweepDirection.Counterclockwise, true, false);
-                sgck_context.ArcTo(new System.Windows.Point(30, 40), new System.Windows.Size(10, 10), 360, true, System.Windows.Media.SweepDirection.Counterclockwise, true, false);
+                sgstrahlungssymbol_context.BeginFigure(new System.Windows.Point(17, 7), true, true);
+                sgstrahlungssymbol_context.LineTo(new System.Windows.Point(40, 40), true, false);
+                sgstrahlungssymbol_context.LineTo(new System.Windows.Point(0, 36), true, false);
+                sgstrahlungssymbol_context.BeginFigure(new System.Windows.Point(63, 7), true, true);
+                sgstrahlungssymbol_context.LineTo(new System.Windows.Point(40, 40), true, false);
+                sgstrahlungssymbol_context.LineTo(new System.Windows.Point(80, 36), true, false);
+                sgstrahlungssymbol_context.BeginFigure(new System.Windows.Point(57, 76), true, true);
+                sgstrahlungssymbol_context.LineTo(new System.Windows.Point(40, 40), true, false);
+                sgstrahlungssymbol_context.LineTo(new System.Windows.Point(23, 76), true, false);
+                sgstrahlungssymbol_context.BeginFigure(new System.Windows.Point(30, 40), true, true);
+                sgstrahlungssymbol_context.ArcTo(new System.Windows.Point(50, 40), new System.Windows.Size(10, 10), 360, true, System.Windows.Media.SweepDirection.Counterclockwise, true, false);
+                sgstrahlungssymbol_context.ArcTo(new System.Windows.Point(30, 40), new System.Windows.Size(10, 10), 360, true, System.Windows.Media.SweepDirection.Counterclockwise, true, false);
             }
-            sgck.Freeze();
-            strahlungssymbol.Data = sgck;
+            sgstrahlungssymbol.Freeze();
+            strahlungssymbol.Data = sgstrahlungssymbol;
             strahlungssymbol.Stretch = Stretch.Uniform;
             // Scale 0 hides the symbol until radioact_animieren grows it to 1.1 and shrinks it
             // back to 0 on each peak.
@@ -932,21 +932,21 @@ namespace VKA
             achtung.Fill = System.Windows.Media.Brushes.Red;
             StreamGeometry sgachtung = new StreamGeometry();
             sgachtung.FillRule = FillRule.EvenOdd;
-            using (StreamGeometryContext sgack_context = sgachtung.Open())
+            using (StreamGeometryContext sgachtung_context = sgachtung.Open())
             {
-                sgack_context.BeginFigure(new System.Windows.Point(2, 5), true, true);
-                sgack_context.LineTo(new System.Windows.Point(18, 5), true, false);
-                sgack_context.LineTo(new System.Windows.Point(12,60), true, false);
-                sgack_context.LineTo(new System.Windows.Point(8,60), true, false);
-                sgack_context.BeginFigure(new System.Windows.Point(9,70), true, true);
-                sgack_context.ArcTo(new System.Windows.Point(10,70), new System.Windows.Size(5,5), 360, true, System.Windows.Media.SweepDirection.Counterclockwise, true, false);                
+                sgachtung_context.BeginFigure(new System.Windows.Point(2, 5), true, true);
+                sgachtung_context.LineTo(new System.Windows.Point(18, 5), true, false);
+                sgachtung_context.LineTo(new System.Windows.Point(12,60), true, false);
+                sgachtung_context.LineTo(new System.Windows.Point(8,60), true, false);
+                sgachtung_context.BeginFigure(new System.Windows.Point(9,70), true, true);
+                sgachtung_context.ArcTo(new System.Windows.Point(10,70), new System.Windows.Size(5,5), 360, true, System.Windows.Media.SweepDirection.Counterclockwise, true, false);                
             }
             sgachtung.Freeze();
             achtung.Data = sgachtung;
             achtung.Stretch = Stretch.Uniform;
             // Invisible until achtung_animieren fades it from full opacity to 0 over 8 s.
             achtung.Opacity = 0;
-            spphotovoltaik.Children.Add(achtung);
+            spwarnsymbol.Children.Add(achtung);
 
             // Vermutete Radioaktivität
             spStrahlungsquelle = new StackPanel();
@@ -1003,23 +1003,23 @@ namespace VKA
                 }
             }
             int dataRegister = 0;
-            ManagementClass searchComNum = new ManagementClass("Win32_PnPAllocatedResource");
+            ManagementClass searchResources = new ManagementClass("Win32_PnPAllocatedResource");
             // Win32_PnPAllocatedResource links a device (Dependent) to its resources (Antecedent).
             // The device path is unescaped and compared with the DeviceID found above, and the
             // first I/O resource with a StartingAddress becomes the data register.
-            foreach (ManagementObject tmpMmtObj in searchComNum.GetInstances())
+            foreach (ManagementObject tmpMmtObj in searchResources.GetInstances())
             {
                 String sDependent = tmpMmtObj.Properties["Dependent"].Value as string;
                 String[] elements = sDependent.Split("=".ToCharArray());
-                String ant = elements[1].Replace("\\\\", "\\").Replace("\"", "");
-                if (ant == psport)
+                String deviceId = elements[1].Replace("\\\\", "\\").Replace("\"", "");
+                if (deviceId == psport)
                 {
                     if (dataRegister == 0)
                     {
-                        String dependent = tmpMmtObj.Properties["Antecedent"].Value as string;
-                        if (dependent.Contains("StartingAddress"))
+                        String antecedent = tmpMmtObj.Properties["Antecedent"].Value as string;
+                        if (antecedent.Contains("StartingAddress"))
                         {
-                            dataRegister = Convert.ToInt32(dependent.Split("=".ToCharArray())[1].Replace("\"", ""));                            
+                            dataRegister = Convert.ToInt32(antecedent.Split("=".ToCharArray())[1].Replace("\"", ""));                            
                         }
                     }
                 }
@@ -1387,10 +1387,10 @@ namespace VKA
             anzahl_peaks = 0;
             summe_peak_energie = 0;
 
+            DateTime letzterPeakZeitpunkt = startzeit;
             DateTime aktuelleZeitAufDerUhr = startzeit;
-            DateTime aktuelleZeitAufDerUhr2 = startzeit;
             TimeSpan[] zeitvergangenHoch = new TimeSpan[4];
-            int interator = 0;
+            int iterator = 0;
             bool[] flipflop = new bool[2];
             List<bool> flipflops = new List<bool>();
 
@@ -1399,10 +1399,10 @@ namespace VKA
             otp_bitsequenz = "";
 
             // Anzeige auf Null
-            object[] temp = { 6, "" };
-            // The array temp is passed as the argument list of messwerte_darstellen. Its contents
+            object[] argumente = { 6, "" };
+            // The array argumente is passed as the argument list of messwerte_darstellen. Its contents
             // are not read there; it only satisfies the delegate signature.
-            Fenster.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new FunktionsDelegatMitObjekten(messwerte_darstellen), temp);
+            Fenster.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new FunktionsDelegatMitObjekten(messwerte_darstellen), argumente);
             
             while (fortsetzen)
             {
@@ -1416,7 +1416,7 @@ namespace VKA
                     int energie = Convert.ToInt32((wert / 255d) * (anzahl_kanaele - 1));
                     vka[energie]++;
    
-                    aktuelleZeitAufDerUhr2 = DateTime.Now;
+                    aktuelleZeitAufDerUhr = DateTime.Now;
 
                     // Flanken erkennen
                     if (wert > letzter_wert)
@@ -1435,19 +1435,19 @@ namespace VKA
                             if (letzter_wert > thr_hoch)
                             {
                                 anzahl_peaks++;
-                                int efot = Convert.ToInt32((letzter_wert / 255d) * (anzahl_kanaele - 1));
-                                vka_peak[efot]++;
-                                summe_peak_energie += efot;
+                                int peakenergie = Convert.ToInt32((letzter_wert / 255d) * (anzahl_kanaele - 1));
+                                vka_peak[peakenergie]++;
+                                summe_peak_energie += peakenergie;
                                 // Picks the time-course bin from the time of the previous peak as
                                 // a fraction of the planned duration. Example: 60 s into a 120 s
                                 // run with 50 intervals gives (60 / 120) × 50 = 25.
-                                int zeitverlauf_intervall = (int)(((aktuelleZeitAufDerUhr - startzeit).TotalSeconds / messdauer_in_sekunden) * zeitverlauf_aufloesung);
+                                int zeitverlauf_intervall = (int)(((letzterPeakZeitpunkt - startzeit).TotalSeconds / messdauer_in_sekunden) * zeitverlauf_aufloesung);
                                 zeitverlauf[zeitverlauf_intervall]++;
 
                                 // Rohbits zum Ansatz zufällige Rohdatenerzeugung
-                                zeitvergangenHoch[interator++] = aktuelleZeitAufDerUhr2.Subtract(aktuelleZeitAufDerUhr);
-                                Console.WriteLine(zeitvergangenHoch[interator - 1].ToString() + " Hoch " + letzter_wert);
-                                if (interator == 4)
+                                zeitvergangenHoch[iterator++] = aktuelleZeitAufDerUhr.Subtract(letzterPeakZeitpunkt);
+                                Console.WriteLine(zeitvergangenHoch[iterator - 1].ToString() + " Hoch " + letzter_wert);
+                                if (iterator == 4)
                                 {
                                     if (zeitvergangenHoch[0] < zeitvergangenHoch[1])
                                     {
@@ -1469,7 +1469,7 @@ namespace VKA
                                         flipflop[1] = false;
                                         roh_bitsequenz += "0";
                                     }
-                                    interator = 0;
+                                    iterator = 0;
 
                                     // erste Bit-Destillation mittels Von Neumann Entzerrung
                                     if (flipflop[0] == false && flipflop[1] == true) otp_bitsequenz += "0";
@@ -1487,28 +1487,28 @@ namespace VKA
                                 // s redraws on every peak. A gap under 40 ms redraws only every
                                 // 80th peak, and anything in between redraws every 8th. This keeps
                                 // the dispatcher queue from flooding at high rates.
-                                if (aktuelleZeitAufDerUhr2.Subtract(aktuelleZeitAufDerUhr).TotalSeconds > 1)
+                                if (aktuelleZeitAufDerUhr.Subtract(letzterPeakZeitpunkt).TotalSeconds > 1)
                                 {
-                                    Fenster.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new FunktionsDelegatMitObjekten(messwerte_darstellen), temp);
+                                    Fenster.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new FunktionsDelegatMitObjekten(messwerte_darstellen), argumente);
                                 }
-                                else if (aktuelleZeitAufDerUhr2.Subtract(aktuelleZeitAufDerUhr).TotalSeconds < 0.04)
+                                else if (aktuelleZeitAufDerUhr.Subtract(letzterPeakZeitpunkt).TotalSeconds < 0.04)
                                 {
                                     if (anzahl_peaks % 80 == 0)
                                     {
-                                        Fenster.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new FunktionsDelegatMitObjekten(messwerte_darstellen), temp);
+                                        Fenster.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new FunktionsDelegatMitObjekten(messwerte_darstellen), argumente);
                                     }
                                 }
                                 else
                                 {
                                     if (anzahl_peaks % 8 == 0)
                                     {
-                                        Fenster.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new FunktionsDelegatMitObjekten(messwerte_darstellen), temp);
+                                        Fenster.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new FunktionsDelegatMitObjekten(messwerte_darstellen), argumente);
                                     }
                                 }
                                 // The previous-peak timestamp only advances on counted peaks, so
                                 // the gap measured above always spans peak to peak, not reading to
                                 // reading.
-                                aktuelleZeitAufDerUhr = aktuelleZeitAufDerUhr2;  
+                                letzterPeakZeitpunkt = aktuelleZeitAufDerUhr;  
                             }
                         }
                     }
@@ -1522,7 +1522,7 @@ namespace VKA
                 }
 
                 // ist die Messdauer erreicht, Messung beenden
-                TimeSpan messdauer = aktuelleZeitAufDerUhr2 - startzeit;
+                TimeSpan messdauer = aktuelleZeitAufDerUhr - startzeit;
                 if (messdauer > TimeSpan.FromSeconds(messdauer_in_sekunden))
                 {
                     fortsetzen = false;
@@ -1563,7 +1563,7 @@ namespace VKA
             Console.WriteLine("Hoechster Kanalwert: " + max);
 
             // Anzeiger aktualisieren
-            Fenster.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new FunktionsDelegatMitObjekten(messwerte_darstellen), temp);
+            Fenster.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new FunktionsDelegatMitObjekten(messwerte_darstellen), argumente);
 
             // --> Datei erstellen und Ergebnisse abspeichern
             String dateiname = "VKA-Messung_" + messobjekt + "_" + startzeit.Year.ToString() + string.Format("{0:0#}", startzeit.Month) + string.Format("{0:0#}", startzeit.Day) + string.Format("{0:0#}", startzeit.Hour) + string.Format("{0:0#}", startzeit.Minute) + "-" + endzeit.Year.ToString() + string.Format("{0:0#}", endzeit.Month) + string.Format("{0:0#}", endzeit.Day) + string.Format("{0:0#}", endzeit.Hour) + string.Format("{0:0#}", endzeit.Minute) + ".txt";
@@ -1642,15 +1642,15 @@ namespace VKA
             // Queued after the final redraw on the same dispatcher at the same priority, so the
             // last picture is drawn before the controls are re-enabled, and only once both files
             // are written, since autonomous mode closes the window and ends the process there.
-            object[] test = { null, "" };
-            Fenster.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new FunktionsDelegatMitObjekten(messung_beendet), test);
+            object[] argumente_beendet = { null, "" };
+            Fenster.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new FunktionsDelegatMitObjekten(messung_beendet), argumente_beendet);
         }
 
 
         /// <summary>
         /// Messung beendet
         /// </summary>
-        private static void messung_beendet(Object[] test)
+        private static void messung_beendet(Object[] objekte)
         {
             btn_start.Visibility = Visibility.Visible;
             btn_abbrechen.Visibility = Visibility.Hidden;
@@ -1854,17 +1854,17 @@ namespace VKA
                 double logmax = Math.Log(max);
                 for (int energie = h_erster_kanal; energie <= h_letzter_kanal; energie++)
                 {
-                    double yachasxe = Math.Log(vka[energie] * divider) / logmax * 300;
-                    if (yachasxe < 0) yachasxe = 0;
+                    double yachse = Math.Log(vka[energie] * divider) / logmax * 300;
+                    if (yachse < 0) yachse = 0;
                     // The first point starts the line at itself, so no segment is drawn from the
                     // canvas origin. A later point that is exactly at (0, 0) would also restart
                     // the line.
                     if (old.X == 0 && old.Y == 0)
                     {
                         old.X = (energie - h_erster_kanal) * w + w * 0.5;
-                        old.Y = 300 - yachasxe;
+                        old.Y = 300 - yachse;
                     }
-                    Point p = new Point((energie - h_erster_kanal) * w + w * 0.5, 300 - yachasxe);
+                    Point p = new Point((energie - h_erster_kanal) * w + w * 0.5, 300 - yachse);
                     dc.DrawLine(new Pen(Brushes.DarkBlue, w), old, p);
                     old = p;
                 }
@@ -2052,15 +2052,15 @@ namespace VKA
 
 
                 // neue Anzeige der Skalenwerte 1
-                double lesbareskalenwertno1 = (double)summe_peak_energie / (double)anzahl_peaks;
-                double hligskalenwerta = Math.Log(lesbareskalenwertno1) / Math.Log(255) * 500;
+                double mittlere_energie = (double)summe_peak_energie / (double)anzahl_peaks;
+                double hoehe_skalenwert1 = Math.Log(mittlere_energie) / Math.Log(255) * 500;
                 DrawingContext dcs1 = dvSkala1.RenderOpen();
                 dcs1.DrawRectangle(lgb2, null, new Rect(0, 0, 50, 500));
                 dcs1.DrawRectangle(lgb3, new Pen(Brushes.Silver, 1), new Rect(15, 0, 20, 500));
-                dcs1.DrawRectangle(new SolidColorBrush(Colors.DarkSlateGray) { Opacity = 0.6 }, new Pen(Brushes.Black, 1), new Rect(15, 0, 20, 500 - hligskalenwerta));
-                dcs1.DrawLine(new Pen(Brushes.Black, 3), new Point(15, 500 - hligskalenwerta), new Point(35, 500 - hligskalenwerta));
-                dcs1.DrawLine(new Pen(Brushes.White, 1), new Point(15, 501 - hligskalenwerta), new Point(35, 501 - hligskalenwerta));
-                dcs1.DrawText(new FormattedText(lesbareskalenwertno1.ToString("0.0", CultureInfo.CreateSpecificCulture("de-DE")), CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface("Arial Black"), 14, Brushes.White), new Point(10, 500 - hligskalenwerta - 15));
+                dcs1.DrawRectangle(new SolidColorBrush(Colors.DarkSlateGray) { Opacity = 0.6 }, new Pen(Brushes.Black, 1), new Rect(15, 0, 20, 500 - hoehe_skalenwert1));
+                dcs1.DrawLine(new Pen(Brushes.Black, 3), new Point(15, 500 - hoehe_skalenwert1), new Point(35, 500 - hoehe_skalenwert1));
+                dcs1.DrawLine(new Pen(Brushes.White, 1), new Point(15, 501 - hoehe_skalenwert1), new Point(35, 501 - hoehe_skalenwert1));
+                dcs1.DrawText(new FormattedText(mittlere_energie.ToString("0.0", CultureInfo.CreateSpecificCulture("de-DE")), CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface("Arial Black"), 14, Brushes.White), new Point(10, 500 - hoehe_skalenwert1 - 15));
                 dcs1.Close();
                 RenderTargetBitmap bos3 = new RenderTargetBitmap(50, 500, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
                 bos3.Render(dvSkala1);
@@ -2070,19 +2070,19 @@ namespace VKA
 
 
                 // neue Anzeige der Skalenwerte 2
-                double limalya = Math.Log(durchschnitt_bq_bzw_impm);
-                if (limalya < 0) limalya = 0;
+                double log_durchschnitt = Math.Log(durchschnitt_bq_bzw_impm);
+                if (log_durchschnitt < 0) log_durchschnitt = 0;
                 // Rate in Imp/min on a log scale topped at 40000. 200 Imp/min gives ln 200 / ln
                 // 40000 ≈ 5.30 / 10.60, about 250 px. Rates below 1 Imp/min are clamped to the
                 // bottom.
-                double hligskalenwertb = limalya / Math.Log(40000) * 500;
+                double hoehe_skalenwert2 = log_durchschnitt / Math.Log(40000) * 500;
                 DrawingContext dcs2 = dvSkala2.RenderOpen();
                 dcs2.DrawRectangle(lgb2, null, new Rect(0, 0, 50, 500));
                 dcs2.DrawRectangle(lgb3, new Pen(Brushes.Silver, 1), new Rect(15, 0, 20, 500));
-                dcs2.DrawRectangle(new SolidColorBrush(Colors.DarkSlateGray) { Opacity = 0.6 }, new Pen(Brushes.Black, 1), new Rect(15, 0, 20, 500 - hligskalenwertb));
-                dcs2.DrawLine(new Pen(Brushes.Black, 3), new Point(15, 500 - hligskalenwertb), new Point(35, 500 - hligskalenwertb));
-                dcs2.DrawLine(new Pen(Brushes.White, 1), new Point(15, 501 - hligskalenwertb), new Point(35, 501 - hligskalenwertb));
-                dcs2.DrawText(new FormattedText(durchschnitt_bq_bzw_impm.ToString("0.0", CultureInfo.CreateSpecificCulture("de-DE")), CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface("Arial Black"), 14, Brushes.White), new Point(5, 500 - hligskalenwertb - 15));
+                dcs2.DrawRectangle(new SolidColorBrush(Colors.DarkSlateGray) { Opacity = 0.6 }, new Pen(Brushes.Black, 1), new Rect(15, 0, 20, 500 - hoehe_skalenwert2));
+                dcs2.DrawLine(new Pen(Brushes.Black, 3), new Point(15, 500 - hoehe_skalenwert2), new Point(35, 500 - hoehe_skalenwert2));
+                dcs2.DrawLine(new Pen(Brushes.White, 1), new Point(15, 501 - hoehe_skalenwert2), new Point(35, 501 - hoehe_skalenwert2));
+                dcs2.DrawText(new FormattedText(durchschnitt_bq_bzw_impm.ToString("0.0", CultureInfo.CreateSpecificCulture("de-DE")), CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface("Arial Black"), 14, Brushes.White), new Point(5, 500 - hoehe_skalenwert2 - 15));
                 dcs2.Close();
                 RenderTargetBitmap bos4 = new RenderTargetBitmap(50, 500, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
                 bos4.Render(dvSkala2);
@@ -2097,8 +2097,8 @@ namespace VKA
 
 
                 // Strahlendosis anzeigen
-                double aliya = durchschnitt_bq_bzw_impm * lesbareskalenwertno1 / 2000;
-                lDosis.Content = "☢ " + aliya.ToString("0.00", CultureInfo.CreateSpecificCulture("de-DE")) + " μSv/h\r\n" + geschaetzte_aktivitaet(durchschnitt_bq_bzw_impm / 60);
+                double dosisleistung = durchschnitt_bq_bzw_impm * mittlere_energie / 2000;
+                lDosis.Content = "☢ " + dosisleistung.ToString("0.00", CultureInfo.CreateSpecificCulture("de-DE")) + " μSv/h\r\n" + geschaetzte_aktivitaet(durchschnitt_bq_bzw_impm / 60);
             }
             catch { }
         }
@@ -2575,15 +2575,15 @@ namespace VKA
             renderTargetBitmap.Render(backgroundRectangle);
 
             // --> Info-Label direkt auf das Histogram rendern
-            System.Windows.Media.Brush lb = tb_messobjekt.Background;
-            String lc = tb_messobjekt.Text;
-            double ld = tb_messobjekt.Width;
+            System.Windows.Media.Brush alter_hintergrund = tb_messobjekt.Background;
+            String alter_text = tb_messobjekt.Text;
+            double alte_breite = tb_messobjekt.Width;
             // The summary is appended only after a run; during a run the label shows the object
             // name alone.
             if (fortsetzen == false)
             {
                 tb_messobjekt.Width = 800;
-                tb_messobjekt.Text = lc + "     Aktivität " + (anzahl_peaks / (double)messdauer_in_sekunden).ToString("0.00", CultureInfo.CreateSpecificCulture("de-DE")) + " Bq     ᴓ Energie " + ((double)summe_peak_energie / (double)anzahl_peaks).ToString("0.00", CultureInfo.CreateSpecificCulture("de-DE")) + "      Dosisleistung " + (String)lDosis.Content;
+                tb_messobjekt.Text = alter_text + "     Aktivität " + (anzahl_peaks / (double)messdauer_in_sekunden).ToString("0.00", CultureInfo.CreateSpecificCulture("de-DE")) + " Bq     ᴓ Energie " + ((double)summe_peak_energie / (double)anzahl_peaks).ToString("0.00", CultureInfo.CreateSpecificCulture("de-DE")) + "      Dosisleistung " + (String)lDosis.Content;
             }
             tb_messobjekt.Background = System.Windows.Media.Brushes.White;
             tb_messobjekt.Foreground = System.Windows.Media.Brushes.Black;
@@ -2593,10 +2593,10 @@ namespace VKA
             tb_messobjekt.Measure(new Size(tb_messobjekt.Width, tb_messobjekt.Height * 1.8));
             tb_messobjekt.Arrange(new Rect(0, 0, tb_messobjekt.Width, tb_messobjekt.Height * 1.6));
             renderTargetBitmap.Render(tb_messobjekt);
-            tb_messobjekt.Background = lb;
+            tb_messobjekt.Background = alter_hintergrund;
             tb_messobjekt.Foreground = Brushes.WhiteSmoke;
-            tb_messobjekt.Text = lc;
-            tb_messobjekt.Width = ld;
+            tb_messobjekt.Text = alter_text;
+            tb_messobjekt.Width = alte_breite;
 
             // Histogrammpanel den renderTargetBitmap hinzufügen
             spHistogramm.Width = width;
@@ -2662,23 +2662,23 @@ namespace VKA
             renderTargetBitmap.Render(backgroundRectangle);
 
             // --> Info-Label direkt auf das Zeit-Verlaufs-Panel rendern
-            System.Windows.Media.Brush lb = tb_messobjekt.Background;
-            String lc = tb_messobjekt.Text;
-            double ld = tb_messobjekt.Width;
+            System.Windows.Media.Brush alter_hintergrund = tb_messobjekt.Background;
+            String alter_text = tb_messobjekt.Text;
+            double alte_breite = tb_messobjekt.Width;
             if (fortsetzen == false)
             {
                 tb_messobjekt.Width = 800;
-                tb_messobjekt.Text = lc + "     Aktivität " + (anzahl_peaks / (double)messdauer_in_sekunden).ToString("0.00", CultureInfo.CreateSpecificCulture("de-DE")) + " Bq     ᴓ Energie " + ((double)summe_peak_energie / (double)anzahl_peaks).ToString("0.00", CultureInfo.CreateSpecificCulture("de-DE")) + "      Dosisleistung " + (String)lDosis.Content;
+                tb_messobjekt.Text = alter_text + "     Aktivität " + (anzahl_peaks / (double)messdauer_in_sekunden).ToString("0.00", CultureInfo.CreateSpecificCulture("de-DE")) + " Bq     ᴓ Energie " + ((double)summe_peak_energie / (double)anzahl_peaks).ToString("0.00", CultureInfo.CreateSpecificCulture("de-DE")) + "      Dosisleistung " + (String)lDosis.Content;
             }
             tb_messobjekt.Background = System.Windows.Media.Brushes.White;
             tb_messobjekt.Foreground = System.Windows.Media.Brushes.Black;
             tb_messobjekt.Measure(new Size(tb_messobjekt.Width, tb_messobjekt.Height * 1.8));
             tb_messobjekt.Arrange(new Rect(0, 0, tb_messobjekt.Width, tb_messobjekt.Height * 1.6));
             renderTargetBitmap.Render(tb_messobjekt);
-            tb_messobjekt.Background = lb;
+            tb_messobjekt.Background = alter_hintergrund;
             tb_messobjekt.Foreground = Brushes.WhiteSmoke;
-            tb_messobjekt.Text = lc;
-            tb_messobjekt.Width = ld;
+            tb_messobjekt.Text = alter_text;
+            tb_messobjekt.Width = alte_breite;
 
             // Panel den renderTargetBitmap hinzufügen
             spZeitverlauf.Width = width;
