@@ -130,7 +130,7 @@ namespace VKA
 
                                 // Referenzspektrum hinzufügen
                                 List<double> spektrum = new List<double>(258);
-                                for (int energie = 0; energie < 256; energie++)
+                                for (int energie = 0; energie < anzahl_kanaele; energie++)
                                 {
                                     // Each entry is the share of all events in that channel, so the
                                     // first 256 entries sum to 1. A file with no events makes every
@@ -1043,9 +1043,9 @@ namespace VKA
                 int controlECP = dataRegister + 0x402;
 
                 // Bestätigungssignale für die Input-Funktion vorbereiten
-                Output(Convert.ToUInt16(controlRegister), Convert.ToUInt16("237"));
-                Output(Convert.ToUInt16(controlECP), Convert.ToUInt16("120"));
-                Output(Convert.ToUInt16(controlRegister), Convert.ToUInt16("237"));
+                Output(Convert.ToUInt16(controlRegister), 237);
+                Output(Convert.ToUInt16(controlECP), 120);
+                Output(Convert.ToUInt16(controlRegister), 237);
 
                 Console.WriteLine("Gamma-Spektroskopie - " + messobjekt);
                 Console.WriteLine("Messdauer: " + messdauer_in_sekunden.ToString() + " Sekunden");
@@ -1541,7 +1541,7 @@ namespace VKA
                 {
                     if (vka_peak[energie] > 0)
                     {
-                        Console.WriteLine("Kanal " + energie + ": " + vka[energie] + " Messungen --> " + vka_peak[energie] + " Ereignisse, " + ((vka[energie] * ((double)(messdauer_in_sekunden) / gelesen)) / vka_peak[energie]) + " Sek Dauer");
+                        Console.WriteLine("Kanal " + energie + ": " + vka[energie] + " Messungen --> " + vka_peak[energie] + " Ereignisse, " + ((vka[energie] * (messdauer_in_sekunden / gelesen)) / vka_peak[energie]) + " Sek Dauer");
                         if (vka_peak[energie] > max)
                         {
                             max = vka_peak[energie];
@@ -1557,9 +1557,9 @@ namespace VKA
             // last reading. The start and end stamps also form the file name below.
             endzeit = System.DateTime.Now;
             Console.WriteLine(anzahl_peaks.ToString() + " Ereignisse");
-            Console.WriteLine((anzahl_peaks / (double)messdauer_in_sekunden).ToString() + " Bq");
-            Console.WriteLine("Mittlere Energie eines Ereignisses: " + ((double)summe_peak_energie / (double)anzahl_peaks).ToString());
-            Console.WriteLine(((double)messdauer_in_sekunden / gelesen).ToString() + " Sek. pro Messung");
+            Console.WriteLine((anzahl_peaks / messdauer_in_sekunden).ToString() + " Bq");
+            Console.WriteLine("Mittlere Energie eines Ereignisses: " + ((double)summe_peak_energie / anzahl_peaks).ToString());
+            Console.WriteLine((messdauer_in_sekunden / gelesen).ToString() + " Sek. pro Messung");
             Console.WriteLine("Hoechster Kanalwert: " + max);
 
             // Anzeiger aktualisieren
@@ -1587,7 +1587,7 @@ namespace VKA
                                 // with its colon, token 2 the reading count and token 5 the event
                                 // count. Changing the wording before "Ereignisse" shifts those
                                 // positions.
-                                dateiinhalt.Write("Kanal " + energie + ": " + vka[energie] + " Messungen --> " + vka_peak[energie] + " Ereignisse, " + ((vka[energie] * ((double)(messdauer_in_sekunden) / gelesen)) / vka_peak[energie]) + " Sek Dauer\r\n");
+                                dateiinhalt.Write("Kanal " + energie + ": " + vka[energie] + " Messungen --> " + vka_peak[energie] + " Ereignisse, " + ((vka[energie] * (messdauer_in_sekunden / gelesen)) / vka_peak[energie]) + " Sek Dauer\r\n");
                             }
                             else
                             {
@@ -1596,9 +1596,9 @@ namespace VKA
                         }
                     }
                         dateiinhalt.Write(anzahl_peaks.ToString() + " Ereignisse\r\n");
-                        dateiinhalt.Write((anzahl_peaks / (double)messdauer_in_sekunden).ToString() + " Bq\r\n");
-                        dateiinhalt.Write("Mittlere Energie eines Ereignisses: " + ((double)summe_peak_energie / (double)anzahl_peaks).ToString() + "\r\n");
-                        dateiinhalt.Write(((double)messdauer_in_sekunden / gelesen).ToString() + " Sek. pro Messung\r\n");
+                        dateiinhalt.Write((anzahl_peaks / messdauer_in_sekunden).ToString() + " Bq\r\n");
+                        dateiinhalt.Write("Mittlere Energie eines Ereignisses: " + ((double)summe_peak_energie / anzahl_peaks).ToString() + "\r\n");
+                        dateiinhalt.Write((messdauer_in_sekunden / gelesen).ToString() + " Sek. pro Messung\r\n");
                         dateiinhalt.Write("Hoechster Kanalwert: " + max + "\r\n");
                         dateiinhalt.Write("Zeitverlauf Intervalle: " + zeitverlauf_aufloesung + "\r\n");
                         for (int i = 0; i < zeitverlauf_aufloesung; i++)
@@ -1870,14 +1870,14 @@ namespace VKA
                 }
                 for (int energie = h_erster_kanal; energie <= h_letzter_kanal; energie++)
                 {
-                    double height = Math.Log((double)vka_peak[energie]) / logmax * 300;
+                    double height = Math.Log(vka_peak[energie]) / logmax * 300;
                     if (height < 0) height = 0;
                     dc.DrawRectangle(Brushes.Orange, new Pen(Brushes.Black, 1), new Rect((energie - h_erster_kanal) * w, 300 - height, w - 2, height));
 
                     // wenn die Ergebnisse einer vorigen Messung überlagert werden → Grafik gleich mit hinzufügen
                     if (ueberlagerung_anzeigen)
                     {
-                        height = Math.Log((double)ueberlagerungs_peak[energie]) / logmax * 300;
+                        height = Math.Log(ueberlagerungs_peak[energie]) / logmax * 300;
                         if (height < 0) height = 0;
                         dc.DrawRectangle(farbescheinstreifen, new Pen(Brushes.Silver, 0.5), new Rect((energie - h_erster_kanal) * w, 300 - height, w - 2, height));
                     }
@@ -1904,12 +1904,12 @@ namespace VKA
                 }
                 for (int energie = h_erster_kanal; energie <= h_letzter_kanal; energie++)
                 {
-                    dc.DrawRectangle(Brushes.Orange, new Pen(Brushes.Black, 1), new Rect((energie - h_erster_kanal) * w, 300 - ((double)vka_peak[energie] / (double)max) * 300, w - 2, ((double)vka_peak[energie] / (double)max) * 300));
+                    dc.DrawRectangle(Brushes.Orange, new Pen(Brushes.Black, 1), new Rect((energie - h_erster_kanal) * w, 300 - ((double)vka_peak[energie] / max) * 300, w - 2, ((double)vka_peak[energie] / max) * 300));
 
                     // wenn die Ergebnisse einer vorigen Messung überlagert werden → Grafik gleich mit hinzufügen
                     if (ueberlagerung_anzeigen)
                     {
-                        dc.DrawRectangle(farbescheinstreifen, new Pen(Brushes.Silver, 0.5), new Rect((energie - h_erster_kanal) * w, 300 - ((double)ueberlagerungs_peak[energie] / (double)max) * 300, w - 2, ((double)ueberlagerungs_peak[energie] / (double)max) * 300));
+                        dc.DrawRectangle(farbescheinstreifen, new Pen(Brushes.Silver, 0.5), new Rect((energie - h_erster_kanal) * w, 300 - ((double)ueberlagerungs_peak[energie] / max) * 300, w - 2, ((double)ueberlagerungs_peak[energie] / max) * 300));
                     }
                 }
 
@@ -1949,7 +1949,7 @@ namespace VKA
                     }
 
                     // Skalenmaximum anzeigen
-                    tb_z_skalierung.Text = ((max2 / ((double)(messdauer_in_sekunden) / zeitverlauf_aufloesung)) * 60).ToString("0", CultureInfo.CreateSpecificCulture("de-DE"));
+                    tb_z_skalierung.Text = ((max2 / (messdauer_in_sekunden / zeitverlauf_aufloesung)) * 60).ToString("0", CultureInfo.CreateSpecificCulture("de-DE"));
                 }
                 else
                 {
@@ -1959,7 +1959,7 @@ namespace VKA
                         // Inverse of the conversion above. For example, 300 Imp/min with 2.4 s
                         // bins gives a bin maximum of 12. Results below 1 fall back to automatic
                         // scaling.
-                        max2 = Convert.ToInt32((Convert.ToDouble(tb_z_skalierung.Text) / 60) * ((double)(messdauer_in_sekunden) / zeitverlauf_aufloesung));
+                        max2 = Convert.ToInt32((Convert.ToDouble(tb_z_skalierung.Text) / 60) * (messdauer_in_sekunden / zeitverlauf_aufloesung));
                         if (max2 < 1)
                         {
                             rb_z_skalierung_auto.IsChecked = true;
@@ -1989,26 +1989,26 @@ namespace VKA
 
                 // Tick labels at ¼, ½ and ¾ of the axis use 15, 30 and 45 in place of 60, giving
                 // the same unit scaled by the fraction.
-                dc2.DrawText(new FormattedText(((max2 / ((double)(messdauer_in_sekunden) / zeitverlauf_aufloesung)) * 15).ToString("0", CultureInfo.CreateSpecificCulture("de-DE")), CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface("Arial Black"), 18, Brushes.Silver), new Point(2, 181));
-                dc2.DrawText(new FormattedText(((max2 / ((double)(messdauer_in_sekunden) / zeitverlauf_aufloesung)) * 30).ToString("0", CultureInfo.CreateSpecificCulture("de-DE")), CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface("Arial Black"), 18, Brushes.Silver), new Point(2, 119));
-                dc2.DrawText(new FormattedText(((max2 / ((double)(messdauer_in_sekunden) / zeitverlauf_aufloesung)) * 45).ToString("0", CultureInfo.CreateSpecificCulture("de-DE")), CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface("Arial Black"), 18, Brushes.Silver), new Point(2, 55));
-                dc2.DrawText(new FormattedText(((max2 / ((double)(messdauer_in_sekunden) / zeitverlauf_aufloesung)) * 60).ToString("0", CultureInfo.CreateSpecificCulture("de-DE")) + " Imp./Min.", CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface("Arial Black"), 18, Brushes.Silver), new Point(2, 2));
+                dc2.DrawText(new FormattedText(((max2 / (messdauer_in_sekunden / zeitverlauf_aufloesung)) * 15).ToString("0", CultureInfo.CreateSpecificCulture("de-DE")), CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface("Arial Black"), 18, Brushes.Silver), new Point(2, 181));
+                dc2.DrawText(new FormattedText(((max2 / (messdauer_in_sekunden / zeitverlauf_aufloesung)) * 30).ToString("0", CultureInfo.CreateSpecificCulture("de-DE")), CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface("Arial Black"), 18, Brushes.Silver), new Point(2, 119));
+                dc2.DrawText(new FormattedText(((max2 / (messdauer_in_sekunden / zeitverlauf_aufloesung)) * 45).ToString("0", CultureInfo.CreateSpecificCulture("de-DE")), CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface("Arial Black"), 18, Brushes.Silver), new Point(2, 55));
+                dc2.DrawText(new FormattedText(((max2 / (messdauer_in_sekunden / zeitverlauf_aufloesung)) * 60).ToString("0", CultureInfo.CreateSpecificCulture("de-DE")) + " Imp./Min.", CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface("Arial Black"), 18, Brushes.Silver), new Point(2, 2));
                 dc2.DrawLine(new Pen(Brushes.WhiteSmoke, 0.5), new Point(0, 128), new Point(1024, 128));
                 dc2.DrawLine(new Pen(Brushes.WhiteSmoke, 0.5), new Point(256, 0), new Point(256, 256));
                 dc2.DrawLine(new Pen(Brushes.WhiteSmoke, 0.5), new Point(512, 0), new Point(512, 256));
                 dc2.DrawLine(new Pen(Brushes.WhiteSmoke, 0.5), new Point(768, 0), new Point(768, 256));
                 dc2.DrawText(new FormattedText(startzeit.ToShortTimeString(), CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface("Arial Black"), 18, Brushes.Silver), new Point(2, 236));
-                dc2.DrawText(new FormattedText(startzeit.AddSeconds((double)messdauer_in_sekunden * 0.25).ToShortTimeString(), CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface("Arial Black"), 18, Brushes.Silver), new Point(226, 236));
-                dc2.DrawText(new FormattedText(startzeit.AddSeconds((double)messdauer_in_sekunden * 0.75).ToShortTimeString(), CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface("Arial Black"), 18, Brushes.Silver), new Point(738, 236));
-                dc2.DrawText(new FormattedText(startzeit.AddSeconds((double)messdauer_in_sekunden * 0.5).ToShortTimeString(), CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface("Arial Black"), 18, Brushes.Silver), new Point(482, 236));
-                dc2.DrawText(new FormattedText(startzeit.AddSeconds((double)messdauer_in_sekunden).ToShortTimeString(), CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface("Arial Black"), 18, Brushes.Silver), new Point(964, 236));
+                dc2.DrawText(new FormattedText(startzeit.AddSeconds(messdauer_in_sekunden * 0.25).ToShortTimeString(), CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface("Arial Black"), 18, Brushes.Silver), new Point(226, 236));
+                dc2.DrawText(new FormattedText(startzeit.AddSeconds(messdauer_in_sekunden * 0.75).ToShortTimeString(), CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface("Arial Black"), 18, Brushes.Silver), new Point(738, 236));
+                dc2.DrawText(new FormattedText(startzeit.AddSeconds(messdauer_in_sekunden * 0.5).ToShortTimeString(), CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface("Arial Black"), 18, Brushes.Silver), new Point(482, 236));
+                dc2.DrawText(new FormattedText(startzeit.AddSeconds(messdauer_in_sekunden).ToShortTimeString(), CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface("Arial Black"), 18, Brushes.Silver), new Point(964, 236));
 
                 // Durchschnitts-Plateaus einziehen
                 if (fortsetzen == false)
                 {
                     int i1 = Convert.ToInt32((double)zeitverlauf_aufloesung / 4);
                     int i2 = Convert.ToInt32((double)zeitverlauf_aufloesung / 2);
-                    int i3 = Convert.ToInt32((double)zeitverlauf_aufloesung * 0.75);
+                    int i3 = Convert.ToInt32(zeitverlauf_aufloesung * 0.75);
                     int sum0, sum1, sum2, sum3;
                     sum0 = 0;
                     for (int i = 0; i < i1; i++) sum0 += zeitverlauf[i];
@@ -2042,7 +2042,7 @@ namespace VKA
                 }
                 // The average rate line is converted back into events per bin. For example, 300
                 // Imp/min × 2.4 s bins / 60 = 12, drawn at full height if max2 is 12.
-                dc2.DrawLine(new Pen(Brushes.Orange, 0.5), new Point(0, 256 - (((double)durchschnitt_bq_bzw_impm / 60) * ((double)messdauer_in_sekunden / zeitverlauf_aufloesung) / max2) * 256), new Point(1024, 256 - (((double)durchschnitt_bq_bzw_impm / 60) * ((double)messdauer_in_sekunden / zeitverlauf_aufloesung) / max2) * 256));
+                dc2.DrawLine(new Pen(Brushes.Orange, 0.5), new Point(0, 256 - ((durchschnitt_bq_bzw_impm / 60) * (messdauer_in_sekunden / zeitverlauf_aufloesung) / max2) * 256), new Point(1024, 256 - ((durchschnitt_bq_bzw_impm / 60) * (messdauer_in_sekunden / zeitverlauf_aufloesung) / max2) * 256));
                 dc2.Close();
                 RenderTargetBitmap bos2 = new RenderTargetBitmap(1024, 256, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
                 bos2.Render(dvVerlauf);
@@ -2052,7 +2052,7 @@ namespace VKA
 
 
                 // neue Anzeige der Skalenwerte 1
-                double mittlere_energie = (double)summe_peak_energie / (double)anzahl_peaks;
+                double mittlere_energie = (double)summe_peak_energie / anzahl_peaks;
                 double hoehe_skalenwert1 = Math.Log(mittlere_energie) / Math.Log(255) * 500;
                 DrawingContext dcs1 = dvSkala1.RenderOpen();
                 dcs1.DrawRectangle(lgb2, null, new Rect(0, 0, 50, 500));
@@ -2224,7 +2224,6 @@ namespace VKA
             finally { if (dateiinhalt != null) dateiinhalt.Dispose(); }
 
             // Anzeiger aktualisieren
-            object[] test = { null, "" };
             // The redraw goes through the dispatcher, so it runs after this handler returns and
             // sees the fully loaded arrays.
             Fenster.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new FunktionsDelegatMitObjekten(messwerte_darstellen), null);
@@ -2352,7 +2351,7 @@ namespace VKA
                 // The fraction of events that survive scales the time course uniformly, since
                 // saved files carry no per-interval spectra. 400 remaining of 1000 multiplies
                 // every bin by 0.4.
-                double teilungsfaktor = (double)gesamtpeaksubtrahiert / (double)anzahl_peaks;
+                double teilungsfaktor = (double)gesamtpeaksubtrahiert / anzahl_peaks;
                 anzahl_peaks = gesamtpeaksubtrahiert;
 
                 // Messungen reduzieren
@@ -2390,14 +2389,13 @@ namespace VKA
                 // Zeitverlauf reduzieren
                 for (int i = 0; i < zeitverlauf_aufloesung; i++)
                 {
-                    zeitverlauf[i] = Convert.ToInt32(zeitverlauf[i] * (double)teilungsfaktor);
+                    zeitverlauf[i] = Convert.ToInt32(zeitverlauf[i] * teilungsfaktor);
                 }
             }
             catch { }
             finally { if (dateiinhalt != null) dateiinhalt.Dispose(); }
 
             // Anzeiger aktualisieren
-            object[] test = { null, "" };
             Fenster.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new FunktionsDelegatMitObjekten(messwerte_darstellen), null);    
         }
 
@@ -2478,7 +2476,6 @@ namespace VKA
             finally { if (dateiinhalt != null) dateiinhalt.Dispose(); }
 
             // Anzeiger aktualisieren
-            object[] test = { null, "" };
             Fenster.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new FunktionsDelegatMitObjekten(messwerte_darstellen), null);
             subtrahiersymbol.Fill = System.Windows.Media.Brushes.Silver;
             subtrahiersymbol.IsEnabled = true;
@@ -2583,7 +2580,7 @@ namespace VKA
             if (fortsetzen == false)
             {
                 tb_messobjekt.Width = 800;
-                tb_messobjekt.Text = alter_text + "     Aktivität " + (anzahl_peaks / (double)messdauer_in_sekunden).ToString("0.00", CultureInfo.CreateSpecificCulture("de-DE")) + " Bq     ᴓ Energie " + ((double)summe_peak_energie / (double)anzahl_peaks).ToString("0.00", CultureInfo.CreateSpecificCulture("de-DE")) + "      Dosisleistung " + (String)lDosis.Content;
+                tb_messobjekt.Text = alter_text + "     Aktivität " + (anzahl_peaks / messdauer_in_sekunden).ToString("0.00", CultureInfo.CreateSpecificCulture("de-DE")) + " Bq     ᴓ Energie " + ((double)summe_peak_energie / anzahl_peaks).ToString("0.00", CultureInfo.CreateSpecificCulture("de-DE")) + "      Dosisleistung " + (String)lDosis.Content;
             }
             tb_messobjekt.Background = System.Windows.Media.Brushes.White;
             tb_messobjekt.Foreground = System.Windows.Media.Brushes.Black;
@@ -2668,7 +2665,7 @@ namespace VKA
             if (fortsetzen == false)
             {
                 tb_messobjekt.Width = 800;
-                tb_messobjekt.Text = alter_text + "     Aktivität " + (anzahl_peaks / (double)messdauer_in_sekunden).ToString("0.00", CultureInfo.CreateSpecificCulture("de-DE")) + " Bq     ᴓ Energie " + ((double)summe_peak_energie / (double)anzahl_peaks).ToString("0.00", CultureInfo.CreateSpecificCulture("de-DE")) + "      Dosisleistung " + (String)lDosis.Content;
+                tb_messobjekt.Text = alter_text + "     Aktivität " + (anzahl_peaks / messdauer_in_sekunden).ToString("0.00", CultureInfo.CreateSpecificCulture("de-DE")) + " Bq     ᴓ Energie " + ((double)summe_peak_energie / anzahl_peaks).ToString("0.00", CultureInfo.CreateSpecificCulture("de-DE")) + "      Dosisleistung " + (String)lDosis.Content;
             }
             tb_messobjekt.Background = System.Windows.Media.Brushes.White;
             tb_messobjekt.Foreground = System.Windows.Media.Brushes.Black;
@@ -2745,13 +2742,13 @@ namespace VKA
         private static List<double> radiometrischer_vektor()
         {
             List<double> o = new List<double>(258);
-            for (int i = 0; i < 256; i++)
+            for (int i = 0; i < anzahl_kanaele; i++)
             {
-                double element = (double)vka_peak[i] / (double)anzahl_peaks;
+                double element = (double)vka_peak[i] / anzahl_peaks;
                 o.Add(element);
             }
-            o.Add(anzahl_peaks / (double)messdauer_in_sekunden);
-            o.Add((double)summe_peak_energie / (double)anzahl_peaks);
+            o.Add(anzahl_peaks / messdauer_in_sekunden);
+            o.Add((double)summe_peak_energie / anzahl_peaks);
             return o;
         }
 
@@ -2760,7 +2757,6 @@ namespace VKA
         /// </summary>
         private static double kosinus_aehnlichkeit(List<double> vektor1, List<double> vektor2)
         {
-            double o = 0;
             int u = 0;
             if (vektor2.Count < vektor1.Count)
             {
@@ -2779,8 +2775,7 @@ namespace VKA
                 b = b + Math.Pow(vektor1[i], 2);
                 c = c + Math.Pow(vektor2[i], 2);
             }
-            o = a / (Math.Sqrt(b) * Math.Sqrt(c));
-            return o;
+            return a / (Math.Sqrt(b) * Math.Sqrt(c));
         }
 
         
@@ -2852,8 +2847,7 @@ namespace VKA
         private static ushort thr_hoch = 2;
         private static String ausfuehrungsmodus;
         /// <summary>
-        /// Every channel array is sized from this value. The loops that hardcode 256 (reference
-        /// vectors, the measured vector) assume it stays 256.
+        /// Every channel array and the channel loops of the spectrum vectors are sized from this value.
         /// </summary>
         private static int anzahl_kanaele = 256;
         private static long[] vka = new long[anzahl_kanaele];
