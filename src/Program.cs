@@ -2741,15 +2741,15 @@ namespace VKA
         /// </summary>
         private static List<double> radiometrischer_vektor()
         {
-            List<double> o = new List<double>(258);
+            List<double> vektor = new List<double>(258);
             for (int i = 0; i < anzahl_kanaele; i++)
             {
                 double element = (double)vka_peak[i] / anzahl_peaks;
-                o.Add(element);
+                vektor.Add(element);
             }
-            o.Add(anzahl_peaks / messdauer_in_sekunden);
-            o.Add((double)summe_peak_energie / anzahl_peaks);
-            return o;
+            vektor.Add(anzahl_peaks / messdauer_in_sekunden);
+            vektor.Add((double)summe_peak_energie / anzahl_peaks);
+            return vektor;
         }
 
         /// <summary>
@@ -2789,25 +2789,25 @@ namespace VKA
 
             // Hashtabelle für die Möglichkeiten
             Hashtable tabelle = new Hashtable(referenzspektrum.Count);
-            foreach (String possibilities in referenzspektrum.Keys)
+            foreach (String referenzobjekt in referenzspektrum.Keys)
             {
                 // das Spektrum der Referenzspektren auslesen
-                List<double> vektor = (List<double>)referenzspektrum[possibilities];
+                List<double> vektor = (List<double>)referenzspektrum[referenzobjekt];
 
                 // errechnung der Kosinusähnlichkeit
-                tabelle.Add(possibilities, kosinus_aehnlichkeit(gemessener_vektor, vektor));
+                tabelle.Add(referenzobjekt, kosinus_aehnlichkeit(gemessener_vektor, vektor));
             }
 
             // den größten Wert als beste Übereinstimmung ermitteln
             double matchmax = 0;
             String matchnamemax = "";
             // NaN fails every > comparison, so a reference with NaN similarity is never chosen.
-            foreach (String possibilities in tabelle.Keys)
+            foreach (String referenzobjekt in tabelle.Keys)
             {
-                if ((double)tabelle[possibilities] > matchmax)
+                if ((double)tabelle[referenzobjekt] > matchmax)
                 {
-                    matchmax = (double)tabelle[possibilities];
-                    matchnamemax = possibilities;
+                    matchmax = (double)tabelle[referenzobjekt];
+                    matchnamemax = referenzobjekt;
                 }
             }
             // The best match is removed so the second search finds the runner-up. With one
@@ -2817,12 +2817,12 @@ namespace VKA
             // den zweitgrößten Wert als zweitbeste Übereinstimmung ermitteln
             double matchmax2 = 0;
             String matchnamemax2 = "";
-            foreach (String possibilities in tabelle.Keys)
+            foreach (String referenzobjekt in tabelle.Keys)
             {
-                if ((double)tabelle[possibilities] > matchmax2)
+                if ((double)tabelle[referenzobjekt] > matchmax2)
                 {
-                    matchmax2 = (double)tabelle[possibilities];
-                    matchnamemax2 = possibilities;
+                    matchmax2 = (double)tabelle[referenzobjekt];
+                    matchnamemax2 = referenzobjekt;
                 }
             }
 
