@@ -77,22 +77,10 @@ namespace VKA
                     {
                         if (datei.Contains("VKA-Messung"))
                         {
-                            // Reference file names follow the measurement pattern
-                            // VKA-Messung_<object>_<start>-<end>.txt. The fields between the first
-                            // and the last become the reference key (an object name may hold '_'),
-                            // and messdatumzeit[1] is the end stamp in yyyyMMddHHmm form, parsed as year
-                            // 4, month 2, day 2, hour 2, minute 2.
-                            String[] messdateipfad = datei.Split("\\".ToCharArray());
-                            String[] messdateiname = messdateipfad[messdateipfad.Length - 1].Split("_".ToCharArray());
-
-                            String referenzobjekt = String.Join("_", messdateiname, 1, messdateiname.Length - 2);
-                            String[] messdatumzeit = messdateiname[messdateiname.Length - 1].Split("-".ToCharArray());
-                            DateTime referenzende = new DateTime(
-                                Convert.ToInt32(messdatumzeit[1].Substring(0, 4)),
-                                Convert.ToInt32(messdatumzeit[1].Substring(4, 2)),
-                                Convert.ToInt32(messdatumzeit[1].Substring(6, 2)),
-                                Convert.ToInt32(messdatumzeit[1].Substring(8, 2)),
-                                Convert.ToInt32(messdatumzeit[1].Substring(10, 2)), 0, 0);
+                            // Reference file names follow the measurement pattern; the object
+                            // name from the file name becomes the reference key.
+                            String referenzobjekt;
+                            DateTime referenzende = messdateiname_zerlegen(datei, out referenzobjekt);
 
                             StreamReader inhalt = new StreamReader(datei);
                             try
@@ -2105,6 +2093,27 @@ namespace VKA
 
 
         /// <summary>
+        /// Messdateiname VKA-Messung_&lt;Objekt&gt;_&lt;Start&gt;-&lt;Ende&gt;.txt zerlegen: liefert das Ende der Messung
+        /// (yyyyMMddHHmm), das Objekt ist alles zwischen dem ersten und dem letzten '_'. Ein Name
+        /// außerhalb des Musters wirft, und das Objekt bleibt dann unverändert.
+        /// </summary>
+        private static DateTime messdateiname_zerlegen(String messdatei, out String objekt)
+        {
+            String[] messdateipfad = messdatei.Split("\\".ToCharArray());
+            String[] messdateiname = messdateipfad[messdateipfad.Length - 1].Split("_".ToCharArray());
+            String[] messdatumzeit = messdateiname[messdateiname.Length - 1].Split("-".ToCharArray());
+            DateTime ende = new DateTime(
+                Convert.ToInt32(messdatumzeit[1].Substring(0, 4)),
+                Convert.ToInt32(messdatumzeit[1].Substring(4, 2)),
+                Convert.ToInt32(messdatumzeit[1].Substring(6, 2)),
+                Convert.ToInt32(messdatumzeit[1].Substring(8, 2)),
+                Convert.ToInt32(messdatumzeit[1].Substring(10, 2)), 0, 0);
+            objekt = String.Join("_", messdateiname, 1, messdateiname.Length - 2);
+            return ende;
+        }
+
+
+        /// <summary>
         /// Laden einer vorhanden VKA-Messdatei
         /// </summary>
         private static void messung_aus_datei_einlesen(Object sender, RoutedEventArgs e)
@@ -2134,21 +2143,12 @@ namespace VKA
             }
 
             // Messdatei --> Messobjekt, beginn der Messung, Ende der Messung 
-            String[] messdateipfad = messdatei.Split("\\".ToCharArray());
             // The object name and end time come from the file name, not the content. Files renamed
             // away from the VKA-Messung_<object>_<start>-<end> pattern fail here and are not
-            // loaded. The object name is everything between the first and the last '_'.
+            // loaded.
             try
             {
-                String[] messdateiname = messdateipfad[messdateipfad.Length - 1].Split("_".ToCharArray());
-                String[] messdatumzeit = messdateiname[messdateiname.Length - 1].Split("-".ToCharArray());
-                endzeit = new DateTime(
-                    Convert.ToInt32(messdatumzeit[1].Substring(0, 4)),
-                    Convert.ToInt32(messdatumzeit[1].Substring(4, 2)),
-                    Convert.ToInt32(messdatumzeit[1].Substring(6, 2)),
-                    Convert.ToInt32(messdatumzeit[1].Substring(8, 2)),
-                    Convert.ToInt32(messdatumzeit[1].Substring(10, 2)), 0, 0);
-                messobjekt = String.Join("_", messdateiname, 1, messdateiname.Length - 2);
+                endzeit = messdateiname_zerlegen(messdatei, out messobjekt);
 
                 // --> Texteingabefeld für Messobjektebene aktualisieren
                 tb_messobjekt.Text = messobjekt;
